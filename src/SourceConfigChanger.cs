@@ -116,7 +116,7 @@ namespace Dota2ConsoleFont
             string fontSettingsFilePath = gamePath + Dota2FontConfigPath;
             try
             {
-                var text = File.ReadAllText(fontSettingsFilePath, Encoding.Default);
+                var text = File.ReadAllText(fontSettingsFilePath, Encoding.GetEncoding("iso-8859-1"));
                 var consoleTextSettingIndexes = new List<int>();
                 int lastIndex = 0;
                 while (true)
@@ -184,7 +184,7 @@ namespace Dota2ConsoleFont
                     }
                 }
 
-                File.WriteAllText(fontSettingsFilePath, text, Encoding.Default);
+                File.WriteAllText(fontSettingsFilePath, text, Encoding.GetEncoding("iso-8859-1"));
                 return true;
             }
             catch (Exception ex)

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Text;
 using Microsoft.Win32;
 using Xunit;
 
@@ -48,9 +50,13 @@ namespace Dota2ConsoleFont.Tests
         {
             string fontFile = Path.Combine(steam, FontFile);
             string before = File.ReadAllText(fontFile);
+            // The game's archive starts with a binary signature; its bytes must come back unchanged.
+            byte[] signature = { 0x34, 0x12, 0xAA, 0x55 };
+            File.WriteAllBytes(fontFile, signature.Concat(File.ReadAllBytes(fontFile)).ToArray());
 
             Assert.Contains("Success!", Run("16\n"));
-            Assert.Equal(before.Replace("\"tall\"\t\t\"10\"", "\"tall\"\t\t\"16\""), File.ReadAllText(fontFile));
+            string after = before.Replace("\"tall\"\t\t\"10\"", "\"tall\"\t\t\"16\"");
+            Assert.Equal(signature.Concat(Encoding.ASCII.GetBytes(after)), File.ReadAllBytes(fontFile));
         }
 
         [Fact]
