@@ -32,12 +32,12 @@ namespace Dota2ConsoleFont
                     break;
 
                 var configChanger = new SourceConfigChanger();
-                var stopwathc = Stopwatch.StartNew();
+                var stopwatch = Stopwatch.StartNew();
                 // Only this call is timed; the prompt and key wait are outside the stopwatch.
                 var isSuccessful = configChanger.ChangeDota2ConsoleFontSize(size);
-                stopwathc.Stop();
+                stopwatch.Stop();
                 Console.WriteLine(isSuccessful ? "Success!" : "Failed!!!");
-                Console.WriteLine("Working time: " + stopwathc.ElapsedMilliseconds + " ms.");
+                Console.WriteLine("Working time: " + stopwatch.ElapsedMilliseconds + " ms.");
                 Console.WriteLine("\nPress any key to continue...");
                 Console.ReadKey(true);
 

@@ -17,7 +17,7 @@ namespace Dota2ConsoleFont
         private const string SteamRegPath = @"HKEY_CURRENT_USER\SOFTWARE\Valve\Steam";
         private const string SteamInstallPathRegValueName = "SteamPath";
         private const string SteamConfigPath = @"\config\config.vdf";
-        private const string SteamConfigInstalPathParamName = "InstallDir";
+        private const string SteamConfigInstallPathParamName = "InstallDir";
 
         private const string Dota2AppNumber = "\"570\"";
         private const string Dota2FontConfigPath = @"\dota\pak01_dir.vpk";
@@ -69,7 +69,7 @@ namespace Dota2ConsoleFont
                                 break;
                         }
 
-                        resultPath = GetParamValue(builder.ToString(), SteamConfigInstalPathParamName);
+                        resultPath = GetParamValue(builder.ToString(), SteamConfigInstallPathParamName);
                         if (resultPath != null)
                             resultPath = resultPath.Substring(1, resultPath.Length - 2); // Remove quotes
                         break;
