@@ -121,23 +121,23 @@ namespace Dota2ConsoleFont
                 int lastIndex = 0;
                 while (true)
                 {
-                    int consoleSearchFlag = text.IndexOf(Dota2ConfigConsoleTextParamName, lastIndex, StringComparison.OrdinalIgnoreCase);
-                    if (consoleSearchFlag == -1)
+                    int consoleTextIndex = text.IndexOf(Dota2ConfigConsoleTextParamName, lastIndex, StringComparison.OrdinalIgnoreCase);
+                    if (consoleTextIndex == -1)
                         break;
 
-                    consoleTextSettingIndexes.Add(consoleSearchFlag);
-                    lastIndex = consoleSearchFlag + 1;
+                    consoleTextSettingIndexes.Add(consoleTextIndex);
+                    lastIndex = consoleTextIndex + 1;
                 }
 
                 // Later matches are edited first so that replacing text of a different length
                 // never shifts earlier indexes still to be used.
                 consoleTextSettingIndexes.Reverse();
-                foreach (int flag in consoleTextSettingIndexes)
+                foreach (int consoleTextIndex in consoleTextSettingIndexes)
                 {
                     // A match with no closing brace after it gives -1, which ends the line loop at
                     // once and leaves that match untouched.
-                    int scopeEnd = text.IndexOf('}', flag);
-                    int lastLineStartIndex = flag;
+                    int scopeEnd = text.IndexOf('}', consoleTextIndex);
+                    int lastLineStartIndex = consoleTextIndex;
                     while (true)
                     {
                         int newLineIndex = text.IndexOf('\n', lastLineStartIndex);
@@ -201,21 +201,21 @@ namespace Dota2ConsoleFont
         private string ReplaceParamValue(string paramLine, string newValue)
         {
             var builder = new StringBuilder();
-            int quoteTypedFlag = 0;
+            int quoteCount = 0;
             int scanIndex = 0;
             for (; scanIndex < paramLine.Length; ++scanIndex)
             {
                 builder.Append(paramLine[scanIndex]);
                 if (paramLine[scanIndex] == '"')
-                    ++quoteTypedFlag;
+                    ++quoteCount;
 
-                if (quoteTypedFlag == 3)
+                if (quoteCount == 3)
                     break;
             }
             builder.Append(newValue);
 
-            int secondQuoteIndex = paramLine.IndexOf('"', scanIndex + 1);
-            builder.Append(paramLine.Substring(secondQuoteIndex, paramLine.Length - secondQuoteIndex));
+            int fourthQuoteIndex = paramLine.IndexOf('"', scanIndex + 1);
+            builder.Append(paramLine.Substring(fourthQuoteIndex, paramLine.Length - fourthQuoteIndex));
 
             return builder.ToString();
         }
